@@ -1,0 +1,326 @@
+using System;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Controls;
+using System.Text;
+using System.Collections.Generic;
+
+using System.Threading;
+
+using FTD2XX_NET;
+using System.Windows.Media.Imaging;
+using System.IO;
+using System.IO.Ports;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.ComponentModel;
+using System.Timers;
+using System.Data;
+using System.Xml.Serialization;
+using System.Xml.Schema;
+using Microsoft.Win32;
+
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Squirrel;
+using Squirrel.SimpleSplat;
+
+namespace pelmeDex
+{
+	/// <summary>
+	/// Flashes a main firmware image laid out as a 4-byte magic header, the image body, then a
+	/// 4-byte CRC32 of the body.
+	/// </summary>
+	public class MainFirmwareUpdate : FirmwareUpdate
+	{
+		private static readonly int HeaderSize = 4;
+		private static readonly int CRCSize = 4;
+
+		public MainFirmwareUpdate(DosimeterIdentifier dosimeter) : base(dosimeter)
+		{
+		}
+
+		public async Task<string> GetVersion()
+		{
+			return await GetVersionString("version");
+		}
+
+		/// <summary>
+		/// Failures are reported through progress.Status rather than exceptions, except those
+		/// thrown by the dock other than ConnectFailedException.
+		/// </summary>
+		public async Task Apply(Stream stream, UpdateProgress progress)
+		{
+			progress.Status = UpdateStatus.InProgress;
+			progress.Percent = 0;
+
+			// Header and CRC are checked before connecting, so a bad file never reaches the erase
+			// step.
+			if (!CheckHeader(stream))
+			{
+				Console.WriteLine("Header check failed");
+				progress.Status = UpdateStatus.Failure;
+
+				return;
+			}
+			if (!CheckCRC(stream))
+			{
+				Console.WriteLine("CRC failed");
+				progress.Status = UpdateStatus.Failure;
+
+				return;
+			}
+
+			var dock = DosimeterManager.Instance.Dock;
+			try
+			{
+				await dock.ConnectAndPerform(
+					dosimeter,
+					token =>
+					{
+						Console.WriteLine("Erasing");
+						// The half-second wait gives the device time to answer before one line is
+						// read; any reply other than "erase=done" stops the update.
+						dock.WriteToDosimeter("fw erase\r");
+						Thread.Sleep(500);
+						var line = dock.ReadFromDosimeter().TrimEnd('\r');
+						if (line != "erase=done")
+						{
+							Console.WriteLine("Erase failed ({0})", line);
+							progress.Status = UpdateStatus.Failure;
+
+							return null;
+						}
+
+						// Writing starts after the header, so the device receives the body plus
+						// the trailing CRC, which is Length - 4 bytes. For a 1028-byte file, that
+						// is 1024 bytes.
+						stream.Seek(HeaderSize, SeekOrigin.Begin);
+						Console.WriteLine("Writing image");
+						if (!WriteImage("fw w", stream, (int)stream.Length - HeaderSize, progress))
+						{
+							progress.Status = UpdateStatus.Failure;
+
+							return null;
+						}
+						Console.WriteLine("Trigger");
+						// The length sent with the trigger matches the byte count written above,
+						// CRC included.
+						dock.WriteToDosimeter($"fw trigger {stream.Length - HeaderSize}\r");
+						// Blocks the connection callback for ten seconds after the trigger before
+						// the update is marked successful and the dock is told the dosimeter
+						// reset.
+						Thread.Sleep(10000);
+
+						progress.Status = UpdateStatus.Success;
+						dock.OnDosimeterReset();
+
+						return null;
+					});
+			}
+			catch (Dock.ConnectFailedException)
+			{
+				Console.WriteLine("Connect failed");
+				progress.Status = UpdateStatus.Failure;
+
+				return;
+			}
+		}
+
+		private bool CheckHeader(Stream stream)
+		{
+			if (stream.Length < HeaderSize)
+			{
+				return false;
+			}
+
+			stream.Seek(0, SeekOrigin.Begin);
+			var header = new byte[HeaderSize];
+			stream.Read(header, 0, header.Length);
+
+			// The first four bytes must be the ASCII characters S, K, C, N in that order.
+			return (header[0] == 'S' && header[1] == 'K' && header[2] == 'C' && header[3] == 'N');
+		}
+
+		private bool CheckCRC(Stream stream)
+		{
+			// A file of header plus CRC with an empty body passes this check; the CRC is then
+			// taken over zero bytes.
+			if (stream.Length < HeaderSize + CRCSize)
+			{
+				return false;
+			}
+
+			stream.Seek(HeaderSize, SeekOrigin.Begin);
+
+			CRC32 crc = new CRC32();
+			// The CRC covers only the bytes between the header and the last four. In a 1028-byte
+			// file, that is 1020 bytes starting at offset 4.
+			long length = stream.Length - HeaderSize - CRCSize;
+
+			while (length-- > 0)
+			{
+				crc.Update((byte)stream.ReadByte());
+			}
+
+			// After the loop the stream sits on the trailing four bytes, read as a little-endian
+			// UInt32. The BinaryReader is not disposed, so the stream stays open.
+			return new BinaryReader(stream).ReadUInt32() == crc.Get();
+		}
+	}
+
+	/// <summary>
+	/// Holds one measurement's data plus the export choices that decide which sections the PDF
+	/// gets.
+	/// </summary>
+	public class Report
+	{
+		public struct OverloadEvent
+		{
+			public TimeSpan ElapsedTime { get; set; }
+			public TimeSpan Duration { get; set; }
+		}
+
+		public List<Event> Events { get; set; } = new List<Event>();
+
+		public class Event
+		{
+			public DateTime Timestamp { get; set; }
+		}
+
+		public class VoiceNoteEvent : Event
+		{
+			public TimeSpan Duration { get; set; }
+		}
+
+		public const double GraphWidth = 6.5;
+		public const double GraphHeight = 3.25;
+
+		public string DeviceName { get; set; }
+		public string SerialNumber { get; set; }
+
+		public HistoryEntry History { get; set; }
+		public DosimeterLog Log { get; set; }
+
+		public bool ExportGraph { get; set; }
+		public bool ExportOriginal { get; set; }
+		public bool ExportModified { get; set; }
+
+		/// <summary>
+		/// Reading ids chosen for the summary tables; the ids map to rows in
+		/// PdfReportGenerator.AddReadings.
+		/// </summary>
+		public SortedSet<int> ReadingsToShow { get; set; } = new SortedSet<int>();
+
+		public static byte[] LoadImage(string name)
+		{
+			using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
+			{
+				if (stream == null)
+				{
+					throw new ArgumentException("No resource with name " + name);
+				}
+
+				// Assumes the resource fits in an int and that a single Read returns every byte.
+				int streamLength = (int)stream.Length;
+				byte[] data = new byte[streamLength];
+				stream.Read(data, 0, streamLength);
+
+				return data;
+			}
+		}
+
+		public static byte[] LoadImageFile(string path)
+		{
+			return File.ReadAllBytes(path);
+		}
+
+		public class TextNoteEvent : Event, INotifyPropertyChanged
+		{
+			private string note;
+
+			public string Note
+			{
+				get { return note; }
+				set { note = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Note))); }
+			}
+
+			[JsonIgnore]
+			public int Index { get; set; }
+
+			public event PropertyChangedEventHandler PropertyChanged;
+		}
+
+		public class StartEvent : Event
+		{
+		}
+
+		public class StopEvent : Event
+		{
+			public TimeSpan ElapsedTime { get; set; }
+		}
+
+		public class PreCalEvent : Event
+		{
+		}
+
+		public class PostCalEvent : Event
+		{
+			public double Difference { get; set; }
+		}
+
+		public class AutomaticRecordEvent : Event
+		{
+			public bool Available { get; set; }
+		}
+
+		public class PauseEvent : Event
+		{
+			public TimeSpan ElapsedTime { get; set; }
+		}
+
+		public class ResumeEvent : Event
+		{
+			public TimeSpan ElapsedTime { get; set; }
+			public TimeSpan Duration { get; set; }
+		}
+
+		public static string ReadingString(int reading)
+		{
+			return new ReadingIntToStringConverter().Convert(reading, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture) as string;
+		}
+
+		public static string ResponseString(char response)
+		{
+			return new ResponseCharToStringConverter().Convert(response, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture) as string;
+		}
+
+		public byte[] RenderGraph()
+		{
+			var printGraph = new Controls.PrintGraph();
+
+			// WPF lays out in 1/96-inch units, so a 6.5 x 3.25 inch graph is laid out at 624 x
+			// 312.
+			var size = new Size(Report.GraphWidth * 96.0, Report.GraphHeight * 96.0);
+			
+			printGraph.Measure(size);
+			printGraph.Arrange(new Rect(size));
+			printGraph.UpdateLayout();
+
+			// Build runs after layout so the graph is drawn at the final size.
+			printGraph.Build(History, Log, this, ExportModified);
+
+			// Renders at 300 DPI, which gives 1950 x 975 pixels for the same physical size.
+			var bitmap = new RenderTargetBitmap((int)Math.Round(Report.GraphWidth * 300.0), (int)Math.Round(Report.GraphHeight * 300.0), 300.0, 300.0, System.Windows.Media.PixelFormats.Pbgra32);
+			bitmap.Render(printGraph);
+
+			var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+			encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+
+			var stream = new System.IO.MemoryStream();
+			encoder.Save(stream);
+
+			return stream.ToArray();
+		}
+	}
+}

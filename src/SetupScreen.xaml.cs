@@ -1,0 +1,116 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
+
+using NuGet;
+
+namespace pelmeDex
+{
+    public partial class SetupScreen : UserControl, IScreen, INotifyPropertyChanged
+    {
+        public string ActionButtonLabel => "Save Setup to this device";
+
+        public Visibility ActionButtonVisibility => this.DataContext != null ? Visibility.Visible : Visibility.Hidden;
+
+        public string AllActionLabel => "Save Setup to All";
+
+        public bool AllActionEnabled => this.DataContext != null;
+
+        public SetupScreen()
+        {
+            this.InitializeComponent();
+
+            this.DataContext = null;
+        }
+        /// <summary>
+        /// Saves only when the AutoRecordThreshold entry yields an empty string, which is treated
+        /// as meaning it has no validation error. Otherwise the click does nothing and the success
+        /// flag is not touched.
+        /// </summary>
+        public async void ActionClick(DosimeterIdentifier id)
+        {
+            if (!((this.DataContext as DosimeterSettings)["AutoRecordThreshold"]).IsEmpty())
+            {
+                return;
+            }
+            try
+            {
+                id.IsSuccess = false;
+
+                await DosimeterManager.Instance.SetSettings(id, (DosimeterSettings)this.DataContext);
+
+                id.IsSuccess = true;
+            }
+            catch (OperationCanceledException) { }
+            catch (TimeoutException)
+            {
+                (Window.GetWindow(this) as MainWindow).TimeoutDialog();
+            }
+        }
+
+        /// <summary>
+        /// Unlike ActionClick, this writes to every device without the AutoRecordThreshold check.
+        /// Devices are written in order, and a timeout stops the loop, leaving the later flags
+        /// false.
+        /// </summary>
+        public async void AllActionClick(System.Collections.Generic.List<DosimeterIdentifier> dosimeters)
+        {
+            try
+            {
+                foreach (var i in dosimeters)
+                {
+                    i.IsSuccess = false;
+                }
+
+                foreach (var d in dosimeters)
+                {
+                    await DosimeterManager.Instance.SetSettings(d, (DosimeterSettings)this.DataContext);
+
+                    d.IsSuccess = true;
+                }
+            }
+            catch (OperationCanceledException) { }
+            catch (TimeoutException)
+            {
+                (Window.GetWindow(this) as MainWindow).TimeoutDialog();
+            }
+        }
+
+        /// <summary>
+        /// The context is nulled and notified first so the save buttons hide while the settings are
+        /// being read. It stays null if the read times out or is cancelled.
+        /// </summary>
+        public async void SelectDosimeter(DosimeterIdentifier id)
+        {
+            this.DataContext = null;
+            OnPropertyChanged("ActionButtonVisibility");
+            OnPropertyChanged("AllActionEnabled");
+
+            if (id != null)
+            {
+                try
+                {
+                    var s = await DosimeterManager.Instance.GetSettings(id);
+                    this.DataContext = s;
+                    OnPropertyChanged("ActionButtonVisibility");
+                    OnPropertyChanged("AllActionEnabled");
+                }
+                catch (OperationCanceledException) { }
+                catch (TimeoutException)
+                {
+                    (Window.GetWindow(this) as MainWindow).TimeoutDialog();
+                }
+            }
+        }
+
+        protected void OnPropertyChanged(string name)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+    }
+}
