@@ -64,7 +64,7 @@ public partial class HistoryScreen
 			var pdfProvider = new PdfReportGenerator();
 			pdfProvider.SaveToPDF(report, pdfFile, dialog);
 			// Opens the file with the default program registered for its extension.
-			Process.Start(pdfFile);
+			Process.Start(new ProcessStartInfo(pdfFile) { UseShellExecute = true });
 		}
 		else
 		{
@@ -72,7 +72,7 @@ public partial class HistoryScreen
 
 			var wordProvider = new WordReportGenerator();
 			wordProvider.Save(report, wordFile, dialog);
-			Process.Start(wordFile);
+			Process.Start(new ProcessStartInfo(wordFile) { UseShellExecute = true });
 		}
 	}
 

@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
+using pelmeDex.Dialogs;
 
 namespace pelmeDex;
 
@@ -154,14 +155,14 @@ public partial class HistoryScreen
 				string pdfFile = Path.Combine(tempPath, $"{combinedReport.DeviceName} Run {combinedReport.History.StartTime:yyyyMMddHHmm}.pdf");
 				var pdfProvider = new PdfReportGenerator();
 				pdfProvider.SaveToPDF(reports, combinedReport, pdfFile, dialog);
-				Process.Start(pdfFile);
+				Process.Start(new ProcessStartInfo(pdfFile) { UseShellExecute = true });
 			}
 			else
 			{
 				string wordFile = Path.Combine(tempPath, $"{combinedReport.DeviceName} Run {combinedReport.History.StartTime:yyyyMMddHHmm}.docx");
 				var wordProvider = new WordReportGenerator();
 				wordProvider.Save(reports, combinedReport, wordFile, dialog);
-				Process.Start(wordFile);
+				Process.Start(new ProcessStartInfo(wordFile) { UseShellExecute = true });
 			}
 		}
 	}

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Threading;
 
 using FTD2XX_NET;
+using alphaLIB.IO;
 using System.Windows.Media.Imaging;
 using System.IO;
 using System.IO.Ports;
@@ -23,7 +24,6 @@ using Microsoft.Win32;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Squirrel;
-using Squirrel.SimpleSplat;
 
 namespace pelmeDex
 {

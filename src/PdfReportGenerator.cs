@@ -2,12 +2,14 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using Paragraph = MigraDoc.DocumentObjectModel.Paragraph;
-using Image = MigraDoc.DocumentObjectModel.Shapes.Image;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using SixLabors.ImageSharp.PixelFormats;
+using Paragraph = MigraDocCore.DocumentObjectModel.Paragraph;
+using Image = MigraDocCore.DocumentObjectModel.Shapes.Image;
 
 namespace pelmeDex
 {
@@ -17,6 +19,11 @@ namespace pelmeDex
 	/// </summary>
 	public class PdfReportGenerator
 	{
+		static PdfReportGenerator()
+		{
+			ImageSource.ImageSourceImpl = new PdfSharpCore.Utils.ImageSharpImageSource<Rgba32>();
+		}
+
 		public void SaveToPDF(Report report, string filename, IReportFields fields)
 		{
 			var document = new Document();
@@ -242,7 +249,7 @@ namespace pelmeDex
 			{
 				var paragraph = document.LastSection.AddParagraph();
 				paragraph.Format.SpaceBefore = Unit.FromPoint(18.0);
-				var image = paragraph.AddImage("base64:" + Convert.ToBase64String(report.RenderGraph()));
+				var image = paragraph.AddImage(ImageSource.FromBinary("graph", () => report.RenderGraph()));
 				image.LockAspectRatio = true;
 				// 468 pt is 6.5 inches, the width the graph was rendered at, so it prints at its
 				// natural size.
@@ -262,7 +269,7 @@ namespace pelmeDex
 			{
 				logoImage = Report.LoadImage("pelmeDex.logo.png");
 			}
-			var image = document.LastSection.AddImage("base64:" + Convert.ToBase64String(logoImage));
+			var image = document.LastSection.AddImage(ImageSource.FromBinary("logo", () => logoImage));
 			image.LockAspectRatio = true;
 			image.Width = Unit.FromPoint(144);
 
@@ -286,9 +293,9 @@ namespace pelmeDex
 					var warning = document.LastSection.AddParagraph();
 					warning.Format.KeepWithNext = true;
 					var warningImage = Report.LoadImage("pelmeDex.warning.png");
-					warning.AddImage("base64:" + Convert.ToBase64String(warningImage)).Height = Unit.FromPoint(9);
+					warning.AddImage(ImageSource.FromBinary("warning", () => warningImage)).Height = Unit.FromPoint(9);
 					warning.AddSpace(1);
-					warning.AddFormattedText("Data has been modified", new MigraDoc.DocumentObjectModel.Font() { Size = Unit.FromPoint(9) });
+					warning.AddFormattedText("Data has been modified", new MigraDocCore.DocumentObjectModel.Font() { Size = Unit.FromPoint(9) });
 
 					// The modified total runtime comes from the first modified virtual dosimeter,
 					// so that list must not be empty. Seconds are truncated; 3725.9 prints as

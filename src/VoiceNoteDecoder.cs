@@ -37,7 +37,7 @@ namespace pelmeDex
                 // Leaves room for the header, which is written last, once the data size is known.
                 outputWriter.Seek((int)WavHeader.Size, SeekOrigin.Begin);
 
-                var decoder = OpusDecoder.Create((int)SampleRate, 1);
+                var decoder = new OpusDecoder((int)SampleRate, 1);
 
                 var pcmSamples = 0u;
 

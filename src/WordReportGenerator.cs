@@ -350,7 +350,7 @@ namespace pelmeDex
                 }
             }
 
-            var readings = modified ? entry.ModifiedVirtualDosimeters : entry.VirtualDosimeters;
+            IList<HistoryVirtualDosimeter> readings = modified ? entry.ModifiedVirtualDosimeters : entry.VirtualDosimeters;
 
             // Each dosimeter takes a grid pair of 1200 + 1200 twips; the name row spans both with
             // GridSpan 2 and width 2400, and the second row fills them with a label cell and a
