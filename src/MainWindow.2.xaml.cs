@@ -155,22 +155,34 @@ namespace pelmeDex
             }
         }
 
-        /// <summary>
-        /// Flow: read device version, confirm, stream the bundled firmware while a modal progress
-        /// dialog runs, then report from progress.Status rather than from the task result.
-        /// </summary>
         public async void UpdateFirmware_Click(object sender, RoutedEventArgs e) {
 
             var item = (DosimeterIdentifier)((MenuItem)sender).DataContext;
 
             var mfu = new MainFirmwareUpdate(item);
 
-            var ver = await mfu.GetVersion();
+            await UpdateFirmware(await mfu.GetVersion(), Properties.Settings.Default.FirmwareVersion, "/dosimeter.skcn", mfu.Apply);
+        }
+
+        public async void UpdateBleFirmware_Click(object sender, RoutedEventArgs e) {
+
+            var item = (DosimeterIdentifier)((MenuItem)sender).DataContext;
+
+            var bfu = new BleFirmwareUpdate(item);
+
+            await UpdateFirmware(await bfu.GetVersion(), Properties.Settings.Default.BLEFirmwareVersion, "/bluetooth.bin", bfu.Apply);
+        }
+
+        /// <summary>
+        /// Flow: read device version, confirm, stream the bundled firmware while a modal progress
+        /// dialog runs, then report from progress.Status rather than from the task result.
+        /// </summary>
+        private async Task UpdateFirmware(string ver, string availableVersion, string image, Func<Stream, UpdateProgress, Task> apply) {
 
             var yesNo = new MessageDialog {
                 Owner = this,
                 Title = "Update Firmware?",
-                Message = string.Format("Device firmware: {0}\n\nAvailable firmware: {1}\n\nContinue?", ver, Properties.Settings.Default.FirmwareVersion),
+                Message = string.Format("Device firmware: {0}\n\nAvailable firmware: {1}\n\nContinue?", ver, availableVersion),
             };
 
             if (yesNo.ShowDialog() != true) return;
@@ -179,11 +191,11 @@ namespace pelmeDex
 
             // The firmware image is a content file shipped with the application, not read from
             // disk at run time.
-            var fwStream = Application.GetContentStream(new Uri("/dosimeter.skcn", UriKind.Relative)).Stream;
+            var fwStream = Application.GetContentStream(new Uri(image, UriKind.Relative)).Stream;
 
             // Started before the dialog is shown because ShowDialog blocks until the continuation
             // closes it.
-            var updTask = mfu.Apply(fwStream, progress);
+            var updTask = apply(fwStream, progress);
 
             var progDialog = new ProgressDialog
             {
@@ -297,6 +309,9 @@ namespace pelmeDex
         {
             var b = (System.Windows.Controls.Primitives.ToggleButton)sender;
             b.ContextMenu.PlacementTarget = b;
+            // Items bound to the window (Combine) are worked out again each time the menu opens.
+            foreach (MenuItem item in b.ContextMenu.Items)
+                item.GetBindingExpression(MenuItem.IsEnabledProperty)?.UpdateTarget();
             if (b.IsChecked == true)
             {
                 b.ContextMenu.IsOpen = true;

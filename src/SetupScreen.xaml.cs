@@ -105,6 +105,15 @@ namespace pelmeDex
             }
         }
 
+        private void EditVirtualDosimeter_Click(object sender, RoutedEventArgs e)
+        {
+            new VirtualDosimeterSettingsWindow
+            {
+                Owner = Window.GetWindow(this),
+                VirtualDosimeter = (VirtualDosimeter)((Button)sender).DataContext
+            }.ShowDialog();
+        }
+
         protected void OnPropertyChanged(string name)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
