@@ -112,7 +112,6 @@ namespace pelmeDex
             };
             if (records.Count > 0)
             {
-                combined.ElapsedTime = records[0].ElapsedTime;
                 combined.ProjectedCriterionTime = records[0].ProjectedCriterionTime;
                 combined.Lmax = records.Max(r => r.Lmax);
                 combined.Lmin = records.Min(r => r.Lmin);

@@ -94,7 +94,9 @@ namespace pelmeDex.Dialogs
         public ZoneDialog()
         {
             InitializeComponent();
-            this.DataContext = this;
+            // Bound once loaded: the properties have no change notice, and callers set them after
+            // construction.
+            Loaded += delegate { this.DataContext = this; };
         }
 
         /// <summary>
