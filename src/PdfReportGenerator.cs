@@ -249,7 +249,7 @@ namespace pelmeDex
 			{
 				var paragraph = document.LastSection.AddParagraph();
 				paragraph.Format.SpaceBefore = Unit.FromPoint(18.0);
-				var image = paragraph.AddImage(ImageSource.FromBinary("graph", () => report.RenderGraph()));
+				var image = paragraph.AddImage(ImageSource.FromBinary($"graph {report.History.SerialNumber} {report.History.RunId}", () => report.RenderGraph()));
 				image.LockAspectRatio = true;
 				// 468 pt is 6.5 inches, the width the graph was rendered at, so it prints at its
 				// natural size.
