@@ -60,13 +60,13 @@ namespace pelmeDex
         public double SEL => Level(0, 10, RawExposure / Dosimeter.ReferenceSquared);
         public double Lepd => Level(0, 10, RawExposure / (Dosimeter.ReferenceSquared * 28800));
         public double Lex => Lepd;
-        public double ProjectedDose => Dose * ProjectedCriterionTime * 3600 / Interval;
+        public double ProjectedDose => Interval > 0 ? Dose * ProjectedCriterionTime * 3600 / Interval : 0;
         public double ProjectedTWA => Level(Dosimeter.CriterionLevel, Q, ProjectedDose / 100);
         /// <summary>
         /// 100 points at an LEP,d of 85 dB.
         /// </summary>
         public double ExposurePoints => 100 * RawExposure / (Dosimeter.ReferenceSquared * 28800) / Math.Pow(10, 8.5);
-        public double ExposurePointsPerHour => ExposurePoints * 3600 / Interval;
+        public double ExposurePointsPerHour => Interval > 0 ? ExposurePoints * 3600 / Interval : 0;
 
         public void Save(CsvRecord record)
         {
@@ -98,8 +98,8 @@ namespace pelmeDex
         }
 
         /// <summary>
-        /// One record for the whole list: raw sums, the extremes, the time-weighted C-A, and
-        /// Interval the total seconds.
+        /// One record for the whole list: raw sums, the extremes, the exposure-weighted energy
+        /// average of C-A, and Interval the total seconds.
         /// </summary>
         public static VirtualDosimeterDetailRecordV2 Combine(List<VirtualDosimeterDetailRecordV2> records, VirtualDosimeter settings)
         {
@@ -115,7 +115,7 @@ namespace pelmeDex
                 combined.ProjectedCriterionTime = records[0].ProjectedCriterionTime;
                 combined.Lmax = records.Max(r => r.Lmax);
                 combined.Lmin = records.Min(r => r.Lmin);
-                combined.CMinusA = records.Sum(r => r.CMinusA * r.Interval) / Math.Max(combined.Interval, 1);
+                combined.CMinusA = Level(0, 10, records.Sum(r => r.RawExposure * Math.Pow(10, r.CMinusA / 10)) / combined.RawExposure);
             }
             return combined;
         }

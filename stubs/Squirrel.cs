@@ -1,12 +1,15 @@
 // Stand-in for Squirrel, the installer and self-update framework, which is not available. A small
 // working replacement: CheckForUpdate reads the RELEASES list ("SHA1 file-name size" lines, the
-// version taken from the file name) from the folder or web address it was given and returns the
-// releases newer than the running program; DownloadReleases copies them into the packages folder
-// beside the program's folder and ApplyReleases unpacks the newest into app-<version> there.
-// Shortcuts, the uninstall registry entry and the restart belong to the Windows installer host:
-// they are plain stand-ins that do nothing.
+// version taken from the file name, delta packages skipped) from the folder or web address it was
+// given and returns the releases newer than the running program; DownloadReleases copies them
+// into the packages folder beside the program's folder, ApplyReleases unpacks the newest one's
+// lib/<framework>/ files into app-<version> there, and RestartApp starts the program from the
+// newest app-<version> folder and ends this process. HandleEvents ends the process after an
+// install, update, obsolete or uninstall callback. Shortcuts and the uninstall registry entry
+// belong to the Windows installer host: they are plain stand-ins that do nothing.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -55,6 +58,8 @@ namespace Squirrel
 
         public async Task<UpdateInfo> CheckForUpdate(bool ignoreDeltaUpdates = false)
         {
+            // Returns to the caller before any work, as a real check does.
+            await Task.Yield();
             var current = Assembly.GetEntryAssembly().GetName().Version;
             var info = new UpdateInfo();
             using (var reader = new StreamReader(await Open("RELEASES")))
@@ -64,7 +69,7 @@ namespace Squirrel
                 {
                     var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     var version = parts.Length == 3 ? Regex.Match(parts[1], @"-(\d+(\.\d+)+)-") : Match.Empty;
-                    if (version.Success && Version.Parse(version.Groups[1].Value) > current)
+                    if (version.Success && !parts[1].Contains("-delta") && Version.Parse(version.Groups[1].Value) > current)
                     {
                         info.ReleasesToApply.Add(new ReleaseEntry { Filename = parts[1], Version = Version.Parse(version.Groups[1].Value) });
                     }
@@ -94,7 +99,17 @@ namespace Squirrel
         {
             var newest = updateInfo.FutureReleaseEntry;
             progress?.Invoke(0);
-            ZipFile.ExtractToDirectory(Path.Combine(PackagesDirectory, newest.Filename), Path.Combine(rootDirectory, "app-" + newest.Version), true);
+            var target = Path.Combine(rootDirectory, "app-" + newest.Version);
+            using (var package = ZipFile.OpenRead(Path.Combine(PackagesDirectory, newest.Filename)))
+            {
+                // The program sits under lib/<framework>/ in a release package.
+                foreach (var entry in package.Entries.Where(e => e.FullName.StartsWith("lib/") && e.Name != ""))
+                {
+                    var file = Path.Combine(target, entry.FullName.Split('/', 3)[2]);
+                    Directory.CreateDirectory(Path.GetDirectoryName(file));
+                    entry.ExtractToFile(file, true);
+                }
+            }
             progress?.Invoke(100);
             return Task.CompletedTask;
         }
@@ -114,6 +129,14 @@ namespace Squirrel
 
         public static void RestartApp()
         {
+            var root = Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            var newest = Directory.GetDirectories(root, "app-*")
+                .Select(d => (Folder: d, Version: Version.TryParse(Path.GetFileName(d).Substring(4), out var v) ? v : null))
+                .Where(d => d.Version != null)
+                .OrderBy(d => d.Version)
+                .Last();
+            Process.Start(Path.Combine(newest.Folder, Path.GetFileName(Environment.ProcessPath)));
+            Environment.Exit(0);
         }
 
         public void Dispose()
@@ -149,7 +172,11 @@ namespace Squirrel
                 "--squirrel-uninstall" => onAppUninstall,
                 _ => null,
             };
-            callback?.Invoke(version);
+            if (callback != null)
+            {
+                callback(version);
+                Environment.Exit(0);
+            }
         }
     }
 }

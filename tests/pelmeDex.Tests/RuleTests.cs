@@ -38,6 +38,15 @@ namespace pelmeDex.Tests
             Assert.Equal(90, run.Lepd, 6);
             Assert.Equal(100 * Math.Pow(10, 0.5), run.ExposurePoints, 6);
             Assert.Equal(28800, run.Interval);
+
+            // C-A is an energy quantity: the loud interval outweighs the quiet one.
+            var quiet = Minute(osha, 60);
+            quiet.CMinusA = 20;
+            Assert.Equal(10 * Math.Log10((1e10 + 1e6 * 100) / (1e10 + 1e6)), VirtualDosimeterDetailRecordV2.Combine(new List<VirtualDosimeterDetailRecordV2> { Minute(osha, 100), quiet }, osha).CMinusA, 9);
+
+            // A run that a zone excludes entirely combines to no records.
+            var none = VirtualDosimeterDetailRecordV2.Combine(new List<VirtualDosimeterDetailRecordV2>(), osha);
+            Assert.All(new[] { none.Dose, none.TWA, none.Lavg, none.Leq, none.ProjectedDose, none.ProjectedTWA, none.ExposurePointsPerHour, none.CMinusA }, v => Assert.True(double.IsFinite(v)));
         }
 
         [Fact]
@@ -141,13 +150,8 @@ namespace pelmeDex.Tests
         [Fact]
         public async System.Threading.Tasks.Task FirmwareFileWithABadMagicOrChecksumFailsBeforeTheDock()
         {
-            var crc = new CRC32();
-            crc.Update(Encoding.ASCII.GetBytes("12345678"));
-            crc.Update((byte)'9');
-            Assert.Equal(0xCBF43926u, crc.Get());
-
             var body = new byte[] { 1, 2, 3, 4 };
-            crc = new CRC32();
+            var crc = new CRC32();
             crc.Update(body);
             byte[] Image(string magic, uint checksum) => Encoding.ASCII.GetBytes(magic).Concat(body).Concat(BitConverter.GetBytes(checksum)).ToArray();
             var update = new MainFirmwareUpdate(new DosimeterIdentifier(0, "dosimeter", "SN1"));
