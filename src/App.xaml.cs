@@ -45,6 +45,10 @@ namespace pelmeDex
             FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),new FrameworkPropertyMetadata(
                         XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag)));
 
+            // Dialog fields update their source as the user types; this keeps the typed text on
+            // screen (a decimal point in a zone offset) rather than the number read back.
+            FrameworkCompatibilityPreferences.KeepTextBoxDisplaySynchronizedWithTextProperty = false;
+
             
             using (var mgr = new UpdateManager(AppDomain.CurrentDomain.BaseDirectory))
             {

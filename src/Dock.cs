@@ -27,7 +27,7 @@ namespace pelmeDex
         private bool scanSuccess;
         private bool shuttingDown;
         const int TIMEOUT = 10000;
-        List<DosimeterIdentifier> dosimeters;
+        List<DosimeterIdentifier> dosimeters = new List<DosimeterIdentifier>();
 
         public delegate void DosimeterListUpdatedEventHandler(List<DosimeterIdentifier> dosimeters);
         public event DosimeterListUpdatedEventHandler DosimeterListUpdated;

@@ -15,7 +15,7 @@ namespace pelmeDex
     public partial class MainWindow : Window
     {
         public bool UpdateAvailable { get; set; }
-        private List<DosimeterIdentifier> dosimeters;
+        private List<DosimeterIdentifier> dosimeters = new List<DosimeterIdentifier>();
         private CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 
         public MainWindow()
@@ -309,9 +309,6 @@ namespace pelmeDex
         {
             var b = (System.Windows.Controls.Primitives.ToggleButton)sender;
             b.ContextMenu.PlacementTarget = b;
-            // Items bound to the window (Combine) are worked out again each time the menu opens.
-            foreach (MenuItem item in b.ContextMenu.Items)
-                item.GetBindingExpression(MenuItem.IsEnabledProperty)?.UpdateTarget();
             if (b.IsChecked == true)
             {
                 b.ContextMenu.IsOpen = true;
@@ -325,6 +322,16 @@ namespace pelmeDex
                 b.ContextMenu.Closed -= closed;
             };
             b.ContextMenu.Closed += closed;
+        }
+
+        /// <summary>
+        /// Combine, bound to the window, is worked out again each time the menu opens, by a click
+        /// or a right click.
+        /// </summary>
+        private void HistoryMenu_Opened(object sender, RoutedEventArgs e)
+        {
+            foreach (MenuItem item in ((ContextMenu)sender).Items)
+                item.GetBindingExpression(MenuItem.IsEnabledProperty)?.UpdateTarget();
         }
 
         private void Action_Click(object sender, RoutedEventArgs e)

@@ -107,11 +107,15 @@ namespace pelmeDex
 
         private void EditVirtualDosimeter_Click(object sender, RoutedEventArgs e)
         {
-            new VirtualDosimeterSettingsWindow
+            // The window edits a copy, taken back only on OK.
+            var v = (VirtualDosimeter)((Button)sender).DataContext;
+            var copy = new VirtualDosimeter(v.Name, v.RMS, v.Response, v.Threshold, v.UpperLimit, v.Exchange, v.CriterionLevel, v.Leq);
+            var dlg = new VirtualDosimeterSettingsWindow { Owner = Window.GetWindow(this), VirtualDosimeter = copy };
+            if (dlg.ShowDialog() == true)
             {
-                Owner = Window.GetWindow(this),
-                VirtualDosimeter = (VirtualDosimeter)((Button)sender).DataContext
-            }.ShowDialog();
+                (v.RMS, v.Response, v.Threshold, v.UpperLimit, v.Exchange, v.CriterionLevel, v.Leq, v.Name) =
+                    (copy.RMS, copy.Response, copy.Threshold, copy.UpperLimit, copy.Exchange, copy.CriterionLevel, copy.Leq, copy.Name);
+            }
         }
 
         protected void OnPropertyChanged(string name)

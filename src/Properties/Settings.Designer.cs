@@ -160,7 +160,7 @@ namespace pelmeDex.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("Lavg,Lmax,Leq,CMinusA")]
+        [global::System.Configuration.DefaultSettingValueAttribute("ShowLavg,ShowLmax,ShowLeq,ShowCMinusA")]
         public string GraphVirtualDosimeter1 {
             get {
                 return ((string)(this["GraphVirtualDosimeter1"]));
