@@ -36,7 +36,7 @@ namespace Squirrel
     {
         private readonly string source;
         private readonly HttpClient http = new HttpClient();
-        private readonly string rootDirectory = Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        private static readonly string rootDirectory = Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
 
         public UpdateManager(string urlOrPath)
         {
@@ -129,8 +129,7 @@ namespace Squirrel
 
         public static void RestartApp()
         {
-            var root = Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var newest = Directory.GetDirectories(root, "app-*")
+            var newest = Directory.GetDirectories(rootDirectory, "app-*")
                 .Select(d => (Folder: d, Version: Version.TryParse(Path.GetFileName(d).Substring(4), out var v) ? v : null))
                 .Where(d => d.Version != null)
                 .OrderBy(d => d.Version)
