@@ -192,14 +192,23 @@ namespace pelmeDex
                     {
                         // The speed is only restored if it was raised and is still raised;
                         // OnDosimeterReset may already have set the port back to 115200.
-                        if (hiBaud && serialPort.BaudRate != 115200)
+                        try
                         {
-                            WriteToDosimeter("baudrate 115200\r");
-                            ReadFromDosimeter();
-                            serialPort.BaudRate = 115200;
+                            if (hiBaud && serialPort.BaudRate != 115200)
+                            {
+                                WriteToDosimeter("baudrate 115200\r");
+                                ReadFromDosimeter();
+                            }
                         }
-                        // Resume background scanning when finished
-                        StartScan();
+                        finally
+                        {
+                            // The port goes back to 115200 and scanning resumes even when the
+                            // meter no longer answers.
+                            if (hiBaud)
+                                serialPort.BaudRate = 115200;
+                            // Resume background scanning when finished
+                            StartScan();
+                        }
                     }
 
                     // Checked again after the scan has resumed, so a cancelled operation throws
@@ -371,8 +380,8 @@ namespace pelmeDex
         public bool SelectDevice(int s)
         {
             int tries = 0;
-            int Status = Convert.ToInt32(!serialPort.CDHolding) + Convert.ToInt32(!serialPort.DsrHolding) * 2 +
-                        Convert.ToInt32(!serialPort.CtsHolding) * 4;
+            int Status = Convert.ToInt32(!serialPort.CDHolding) * 4 + Convert.ToInt32(!serialPort.DsrHolding) * 2 +
+                        Convert.ToInt32(!serialPort.CtsHolding);
 
 
             while (Status != s)
@@ -421,6 +430,8 @@ namespace pelmeDex
                 catch (Exception)
                 {
                     Console.WriteLine("ERROR! Could not open serial port.");
+                    // No scan loop runs on this port, so StopScan must not wait for one.
+                    serialPort = null;
                     return false;
                 }
             }

@@ -163,9 +163,9 @@ namespace pelmeDex {
 
         public void Export(DateTime startTime, int virtualDosimeterCount, string filename) {
             for (int i = 0; i < virtualDosimeterCount; i++) {
-                // Bails out before creating the file, so an incomplete log leaves any existing
-                // export untouched. virtualDosimeterCount must not exceed 4.
-                if (VirtualDosimeterDetailRecords[i].Count != DetailRecords.Count) {
+                // Bails out before creating the file, so an incomplete or empty log leaves any
+                // existing export untouched. virtualDosimeterCount must not exceed 4.
+                if (VirtualDosimeterDetailRecords[i].Count != DetailRecords.Count || DetailRecords.Count == 0) {
                     Console.WriteLine("Incomplete or invalid log");
                     return;
                 }

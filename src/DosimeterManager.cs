@@ -293,6 +293,7 @@ namespace pelmeDex
                     catch (KeyNotFoundException)
                     {
                         // don't handle this run
+                        runIds.Remove(runId);
                         continue;
                     }
 
@@ -307,8 +308,8 @@ namespace pelmeDex
                 // add up the count
                 foreach (uint runId in runIds)
                 {
-                    // A run skipped above for a missing key has no local entry, and Find is
-                    // dereferenced here without a null check.
+                    // A run skipped above for a missing key was taken out of runIds, so every
+                    // run left here has a local entry.
                     HistoryEntry entry = mgr.Find(id.SerialNumber, runId);
 
                     progress.TotalPages += entry.VoiceNotePages - entry.VoiceNotePagesDownloaded;
@@ -638,7 +639,7 @@ namespace pelmeDex
                 Set("set time_format", timeFormat.ToString());
                 Set("set date_format", dateFormat.ToString());
                 SendCommand("settings save");
-                Set("set rtc", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                Set("set rtc", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                 return null;
             });
         }
@@ -654,12 +655,12 @@ namespace pelmeDex
                 Set("set auto_start", schedule.AutoStartEnabled ? "1" : "0");
                 if (schedule.AutoStartEnabled)
                 {
-                    Set("set auto_start_time", schedule.AutoStart.ToString("yyyy-MM-dd HH:mm:ss"));
+                    Set("set auto_start_time", schedule.AutoStart.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                 }
                 Set("set auto_stop", schedule.AutoStopEnabled ? "1" : "0");
                 if (schedule.AutoStopEnabled)
                 {
-                    Set("set auto_stop_time", schedule.AutoStop.ToString("yyyy-MM-dd HH:mm:ss"));
+                    Set("set auto_stop_time", schedule.AutoStop.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                 }
                 SendCommand("settings save");
                 return null;

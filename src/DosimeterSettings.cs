@@ -274,9 +274,9 @@ namespace pelmeDex
         /// </summary>
         private void CondenseVirtualDosimeters()
         {
-            // The last item is never tested. After a move, index i holds the next item, which this
-            // loop then skips, so two empty names in a row can leave one in place.
-            for (int i = 0; i < VirtualDosimeters.Count - 1; i++)
+            // The last item is never tested. Walking backwards, a move only shifts items that were
+            // already tested, so no empty name is skipped.
+            for (int i = VirtualDosimeters.Count - 2; i >= 0; i--)
             {
                 if (VirtualDosimeters[i].Name == "")
                 {

@@ -24,7 +24,7 @@ namespace pelmeDex
                 dock.WriteToDosimeter($"get {key}\r");
                 // The split limit of 2 keeps any further '=' characters inside the value.
                 var data = dock.ReadFromDosimeter().TrimEnd('\r').Split(new char[] { '=' }, 2);
-                return data[0] == key ? data[1] : "?";
+                return data.Length == 2 && data[0] == key ? data[1] : "?";
             });
         }
 

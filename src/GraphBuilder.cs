@@ -297,8 +297,9 @@ namespace pelmeDex
                 }
             }
             // The final open band is closed at the right edge. If the log ends paused, lastMotion
-            // is -1, which draws as moving.
-            AddMotionRect(startX, layout.Motion.ActualWidth, lastMotion != 0);
+            // is -1 and the band was already closed at the pause start.
+            if (lastMotion >= 0)
+                AddMotionRect(startX, layout.Motion.ActualWidth, lastMotion != 0);
         }
         private void AddPoints(List<Polyline> lines, double x, GraphRecord record)
         {
@@ -481,7 +482,7 @@ namespace pelmeDex
                     AddXLine(pause.Start, pause.Start - entry.StartTime, TextAlignment.Left);
                     AddExtraXLines(pauseStart, pause.Start);
                 }
-                if (pause.Start > StartTime && pause.End < EndTime)
+                if (pause.End > StartTime && pause.End < EndTime)
                 {
                     AddXLine(pause.End, pause.End - entry.StartTime, TextAlignment.Right);
                 }

@@ -158,6 +158,7 @@ namespace pelmeDex {
 					entry.VoiceNoteTimestamp = timestamp;
 					entry.VoiceNoteDuration = duration;
 				}
+				Save(entry);
 				File.Delete(filename);
 			}
 		}

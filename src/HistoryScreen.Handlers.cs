@@ -35,6 +35,12 @@ public partial class HistoryScreen
 			// Cancellation is silent; a timeout shows the dialog; either way the grid is refreshed
 			// below.
 			await DosimeterManager.Instance.GetHistory(id, id.Progress);
+			id.Progress = null;
+
+			// Short pause after clearing progress before the success flag is set; a cancelled or
+			// timed-out download leaves it false.
+			await Task.Delay(50);
+			id.IsSuccess = true;
 		}
 		catch (OperationCanceledException)
 		{
@@ -47,9 +53,6 @@ public partial class HistoryScreen
 		}
 		id.Progress = null;
 
-		// Short pause after clearing progress before the success flag is set.
-		await Task.Delay(50);
-		id.IsSuccess = true;
 		// Nulling the source first forces the grid to rebuild from the collection.
 		RunDataGrid.ItemsSource = null;
 		RunDataGrid.ItemsSource = HistoryManager.Instance.HistoryEntries;

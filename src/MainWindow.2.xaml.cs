@@ -161,7 +161,7 @@ namespace pelmeDex
 
             var mfu = new MainFirmwareUpdate(item);
 
-            await UpdateFirmware(await mfu.GetVersion(), Properties.Settings.Default.FirmwareVersion, "/dosimeter.skcn", mfu.Apply);
+            await UpdateFirmware(mfu.GetVersion(), Properties.Settings.Default.FirmwareVersion, "/dosimeter.skcn", mfu.Apply);
         }
 
         public async void UpdateBleFirmware_Click(object sender, RoutedEventArgs e) {
@@ -170,14 +170,26 @@ namespace pelmeDex
 
             var bfu = new BleFirmwareUpdate(item);
 
-            await UpdateFirmware(await bfu.GetVersion(), Properties.Settings.Default.BLEFirmwareVersion, "/bluetooth.bin", bfu.Apply);
+            await UpdateFirmware(bfu.GetVersion(), Properties.Settings.Default.BLEFirmwareVersion, "/bluetooth.bin", bfu.Apply);
         }
 
         /// <summary>
         /// Flow: read device version, confirm, stream the bundled firmware while a modal progress
         /// dialog runs, then report from progress.Status rather than from the task result.
         /// </summary>
-        private async Task UpdateFirmware(string ver, string availableVersion, string image, Func<Stream, UpdateProgress, Task> apply) {
+        private async Task UpdateFirmware(Task<string> version, string availableVersion, string image, Func<Stream, UpdateProgress, Task> apply) {
+
+            string ver;
+            try
+            {
+                ver = await version;
+            }
+            catch (OperationCanceledException) { return; }
+            catch (TimeoutException)
+            {
+                TimeoutDialog();
+                return;
+            }
 
             var yesNo = new MessageDialog {
                 Owner = this,
@@ -361,8 +373,16 @@ namespace pelmeDex
                 // IsSuccess goes false during the device call and true only if it completes
                 // without throwing.
                 id.IsSuccess = false;
-                await DosimeterManager.Instance.Rename(id, dlg.NewName);
-                id.IsSuccess = true;
+                try
+                {
+                    await DosimeterManager.Instance.Rename(id, dlg.NewName);
+                    id.IsSuccess = true;
+                }
+                catch (OperationCanceledException) { }
+                catch (TimeoutException)
+                {
+                    TimeoutDialog();
+                }
             }
         }
 
@@ -477,19 +497,21 @@ namespace pelmeDex
 
         private async void SetAllDateTime_Click(object sender, RoutedEventArgs e)
         {
+            // With no device there are no formats to read and nothing to set.
+            if (dosimeters.Count == 0) return;
             var dlg = new DateTimeDialog();
             dlg.Owner = this;
-            (dlg.TimeFormat, dlg.DateFormat) = await DosimeterManager.Instance.GetDateTime(dosimeters[0]);
-            if (dlg.ShowDialog()==true)
+            try
             {
-                // Every device is marked pending first so any device not reached after a failure
-                // stays false.
-                foreach (var id in dosimeters)
+                (dlg.TimeFormat, dlg.DateFormat) = await DosimeterManager.Instance.GetDateTime(dosimeters[0]);
+                if (dlg.ShowDialog()==true)
                 {
-                    id.IsSuccess = false;
-                }
-                try
-                {
+                    // Every device is marked pending first so any device not reached after a failure
+                    // stays false.
+                    foreach (var id in dosimeters)
+                    {
+                        id.IsSuccess = false;
+                    }
                     // Stops at the first timeout or cancellation; devices after it are left
                     // untouched.
                     foreach (var dosimeter in dosimeters)
@@ -498,12 +520,12 @@ namespace pelmeDex
                         dosimeter.IsSuccess = true;
                     }
                 }
-                catch (OperationCanceledException) { }
-                catch (TimeoutException)
-                {
-                    // Shows the message and then rescans, which replaces the device list.
-                    TimeoutDialog();
-                }
+            }
+            catch (OperationCanceledException) { }
+            catch (TimeoutException)
+            {
+                // Shows the message and then rescans, which replaces the device list.
+                TimeoutDialog();
             }
         }
 
@@ -513,12 +535,20 @@ namespace pelmeDex
             DosimeterIdentifier id = (DosimeterIdentifier)item.DataContext;
             var dlg = new DateTimeDialog();
             dlg.Owner = this;
-            (dlg.TimeFormat, dlg.DateFormat) = await DosimeterManager.Instance.GetDateTime(id);
-            if (dlg.ShowDialog()==true)
+            try
             {
-                id.IsSuccess = false;
-                await DosimeterManager.Instance.SetDateTime(id, dlg.TimeFormat, dlg.DateFormat);
-                id.IsSuccess = true;
+                (dlg.TimeFormat, dlg.DateFormat) = await DosimeterManager.Instance.GetDateTime(id);
+                if (dlg.ShowDialog()==true)
+                {
+                    id.IsSuccess = false;
+                    await DosimeterManager.Instance.SetDateTime(id, dlg.TimeFormat, dlg.DateFormat);
+                    id.IsSuccess = true;
+                }
+            }
+            catch (OperationCanceledException) { }
+            catch (TimeoutException)
+            {
+                TimeoutDialog();
             }
         }
 

@@ -380,14 +380,14 @@ namespace pelmeDex
 					else
 					{
 						Leq.Cells[i * 2 + 0].AddParagraph("Lavg");
-						Leq.Cells[i * 2 + 1].AddParagraph($"{reading.Lavg:0.0} db{reading.Settings.RMS}");
+						Leq.Cells[i * 2 + 1].AddParagraph($"{reading.Lavg:0.0} dB{reading.Settings.RMS}");
 					}
 				}
 
 				if (showReadings.Contains(5))
 				{
 					Lmax.Cells[i * 2 + 0].AddParagraph(Report.ReadingString(5));
-					Lmax.Cells[i * 2 + 1].AddParagraph($"{reading.Lmax:0.0} db{reading.Settings.RMS}");
+					Lmax.Cells[i * 2 + 1].AddParagraph($"{reading.Lmax:0.0} dB{reading.Settings.RMS}");
 				}
 
 				if (showReadings.Contains(6))

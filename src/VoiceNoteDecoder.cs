@@ -50,12 +50,10 @@ namespace pelmeDex
 
                     var pcmFrameSize = decoder.Decode(opusFrame, 0, opusFrame.Length, pcmFrame, 0, FrameSize, false);
 
-                    // Always writes the full 320-sample buffer, even when the decoder returns
-                    // fewer samples. DataSize counts only the decoded samples, so the header can
-                    // undercount the written bytes.
-                    foreach (var pcmSample in pcmFrame)
+                    // Only the decoded samples are written, so DataSize matches the bytes written.
+                    for (var i = 0; i < pcmFrameSize; i++)
                     {
-                        outputWriter.Write(pcmSample);
+                        outputWriter.Write(pcmFrame[i]);
                     }
 
                     pcmSamples += (uint)pcmFrameSize;

@@ -382,9 +382,9 @@ namespace pelmeDex
                 }
                 if (i < readings.Count - 1)
                 {
-                    // Unlike the other cells, the right margin here is a TableCellProperties
-                    // nested inside the cell's properties rather than a TableCellMargin.
-                    var tablePr2 = tablePr.AppendChild(new TableCellProperties());
+                    // The right margin joins the cell's TableCellMargin, made here when the cell
+                    // has no left margin.
+                    var tablePr2 = tablePr.GetFirstChild<TableCellMargin>() ?? tablePr.AppendChild(new TableCellMargin());
                     tablePr2.AppendChild(new RightMargin() { Width = @"115" });
                 }
                 var p = cell.AppendChild(new Paragraph());
@@ -800,7 +800,7 @@ namespace pelmeDex
         {
             // The Bitmap is read only for its pixel size and RawFormat; the bytes stored in the
             // image part are the original imageData, not a re-encoded copy.
-            var bmp = new Bitmap(new MemoryStream(imageData));
+            using var bmp = new Bitmap(new MemoryStream(imageData));
 
             double ratio = bmp.Width / (double)bmp.Height;
             // 914400 EMU make one inch, so widthInches 6.5 gives 5943600 EMU; height follows the

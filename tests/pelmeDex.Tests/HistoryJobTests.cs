@@ -22,7 +22,7 @@ namespace pelmeDex.Tests
 
         /// <summary>
         /// Downloads a two-minute run as the dock does: log pages of every kind (virtual dosimeter
-        /// 0 in V2 form, 1 in V1 form), a note page, voice-note pages and one audio recording.
+        /// 0 in V2 form, 1 in V1 form), a note page, one audio recording and, last, voice-note pages.
         /// </summary>
         HistoryEntry DownloadFullRun(out int voiceFrames)
         {
@@ -41,6 +41,11 @@ namespace pelmeDex.Tests
             mgr.FinishLogDownload();
 
             mgr.AddNotePage(entry, Page(0u, Unix(Start.AddSeconds(20)), (byte)5, Encoding.UTF8.GetBytes("hello")));
+
+            var audio = new AudioRecord { TimeStamp = Start.AddSeconds(100), Pages = 2 };
+            entry.AudioRecords.Add(audio);
+            mgr.AddAudioPage(entry, audio, Page(Bands(100)));
+            mgr.AddAudioPage(entry, audio, Page(Bands(100)));
 
             // A voice note: six header words, then length-prefixed Opus frames of 20 ms at 16 kHz.
             var encoder = OpusCodecFactory.CreateEncoder(16000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
@@ -63,10 +68,6 @@ namespace pelmeDex.Tests
                 mgr.AddVoiceNotePage(entry, page.Concat(new byte[256 - page.Length]).ToArray());
             }
 
-            var audio = new AudioRecord { TimeStamp = Start.AddSeconds(100), Pages = 2 };
-            entry.AudioRecords.Add(audio);
-            mgr.AddAudioPage(entry, audio, Page(Bands(100)));
-            mgr.AddAudioPage(entry, audio, Page(Bands(100)));
             return entry;
         }
 
@@ -98,6 +99,9 @@ namespace pelmeDex.Tests
 
             Assert.Equal(44 + voiceFrames * 320 * 2, new FileInfo(mgr.GetVoiceNotePath(entry)).Length);
             Assert.Equal(Start.AddSeconds(30), entry.VoiceNoteTimestamp);
+            mgr.Load();
+            var stored = mgr.Find(entry.SerialNumber, entry.RunId);
+            Assert.Equal((Start.AddSeconds(30), TimeSpan.FromMilliseconds(20 * voiceFrames)), (stored.VoiceNoteTimestamp, stored.VoiceNoteDuration));
             Assert.Equal(44 + 2 * 256, new FileInfo(mgr.GetAudioPath(entry, Start.AddSeconds(100))).Length);
         }
     
