@@ -553,7 +553,7 @@ namespace pelmeDex {
 				var allVirtuals = new List<VirtualDosimeterDetailRecordV2>();
 				var allModifiedVirtuals = new List<VirtualDosimeterDetailRecordV2>();
 
-				double nojPeak = 0;
+				double peak = 0;
 				int totalSeconds = 0;
 				double modifiedPeak = 0;
 				int modifiedTotalSeconds = 0;
@@ -566,8 +566,8 @@ namespace pelmeDex {
 					allDetails.AddRange(report2.Log.DetailRecords);
 
 					foreach (DetailRecord record in report2.Log.DetailRecords) {
-						if (record.Peak > nojPeak) {
-							nojPeak = record.Peak;
+						if (record.Peak > peak) {
+							peak = record.Peak;
 						}
 					}
 
@@ -609,7 +609,7 @@ namespace pelmeDex {
 					Exposure = combined.Exposure, 
 					Lmin = combined.Lmin, 
 					Lmax = combined.Lmax, 
-					Peak = nojPeak, 
+					Peak = peak, 
 					UpperLimitSeconds = totalSeconds, 
 					SEL = combined.SEL,
 					ProjectedTWA = combined.ProjectedTWA, 
