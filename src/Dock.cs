@@ -463,7 +463,7 @@ namespace pelmeDex
 
                         if (myFtdiDevice.ReadXSeriesEEPROM(ee) == FTDI.FT_STATUS.FT_OK)
                         {
-                            if (ee.Manufacturer.Trim((char[])null) == "VELVEVIO" && ee.Description.Trim((char[])null) == "NoiseChek Dock")
+                            if (ee.Manufacturer.Trim() == "VELVEVIO" && ee.Description.Trim() == "NoiseChek Dock")
                             {
                                 return true;
                             }

@@ -48,7 +48,7 @@ namespace pelmeDex {
         /// Fixed at four slots. Load and Save iterate all four, and Save writes an empty file for
         /// each unused slot.
         /// </summary>
-        public List<IVirtualDosimeterRecord>[] VirtualDosimeterDetailRecords { get; set; } = new List<IVirtualDosimeterRecord>[4] { new List<IVirtualDosimeterRecord>(), new List<IVirtualDosimeterRecord>(), new List<IVirtualDosimeterRecord>(), new List<IVirtualDosimeterRecord>() };
+        public List<IVirtualDosimeterRecord>[] VirtualDosimeterDetailRecords { get; set; } = new List<IVirtualDosimeterRecord>[DosimeterSettings.MaxVirtualDosimeters] { new List<IVirtualDosimeterRecord>(), new List<IVirtualDosimeterRecord>(), new List<IVirtualDosimeterRecord>(), new List<IVirtualDosimeterRecord>() };
         public List<DetailRecord> DetailRecords { get; set; } = new List<DetailRecord>();
         public List<BatteryRecord> BatteryRecords { get; set; } = new List<BatteryRecord>();
         public List<EventRecord> EventRecords { get; set; } = new List<EventRecord>();

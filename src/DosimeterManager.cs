@@ -607,7 +607,7 @@ namespace pelmeDex
 
                 settings.VirtualDosimeters.Clear();
                 // The device always has four virtual dosimeter slots, read in index order.
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < DosimeterSettings.MaxVirtualDosimeters; i++)
                 {
                     settings.VirtualDosimeters.Add(GetVirtualDosimeter(i));
                 }
@@ -723,7 +723,7 @@ namespace pelmeDex
                     v.Leq = 0;
                 }
 
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < DosimeterSettings.MaxVirtualDosimeters; i++)
                 {
                     SetVirtualDosimeter(i, settings.VirtualDosimeters[i]);
                 }

@@ -648,7 +648,7 @@ namespace pelmeDex
             Settings.VirtualDosimeters.Clear();
             // Up to four dosimeters are taken, stopping at the first one with no records. Each
             // one's Has flags come from its first record.
-            while (NumVirtualDosimeters < 4 && log.VirtualDosimeterDetailRecords[NumVirtualDosimeters].Count > 0)
+            while (NumVirtualDosimeters < DosimeterSettings.MaxVirtualDosimeters && log.VirtualDosimeterDetailRecords[NumVirtualDosimeters].Count > 0)
             {
                 if (log.DetailRecords.Count != log.VirtualDosimeterDetailRecords[NumVirtualDosimeters].Count)
                     throw new Exception("Inconsistent Data");

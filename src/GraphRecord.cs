@@ -12,7 +12,7 @@ namespace pelmeDex
         /// There is one slot per virtual dosimeter, with at most four, matching the limit in
         /// LoadSettings.
         /// </summary>
-        public IVirtualDosimeterRecord[] VirtualDosimeterDetail = new IVirtualDosimeterRecord[4];
+        public IVirtualDosimeterRecord[] VirtualDosimeterDetail = new IVirtualDosimeterRecord[DosimeterSettings.MaxVirtualDosimeters];
     }
     public class GraphPause
     {

@@ -272,7 +272,7 @@ namespace pelmeDex
             if (report.Log != null)
             {
                 // Add the graph itself
-                var drawing = InsertImage(mainPart, report.RenderGraph(), "Graph", "graph.png", 6.5);
+                var drawing = InsertImage(mainPart, report.RenderGraph(), "Graph", "graph.png", Report.GraphWidth);
                 mainPart.Document.Body.AppendChild(new Paragraph(new Run(drawing)));
                 mainPart.Document.Body.AppendChild(new Paragraph());
             }
