@@ -44,7 +44,7 @@ namespace pelmeDex
                 while (frameCount-- > 0)
                 {
                     var length = inputReader.ReadUInt16();
-                    var opusFrame = inputReader.ReadBytes((int)length);
+                    var opusFrame = inputReader.ReadBytes(length);
 
                     var pcmFrame = new short[FrameSize];
 
